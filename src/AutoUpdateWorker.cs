@@ -153,7 +153,7 @@ namespace TorbeTra
 
             File.WriteAllBytes(savedManifestName, xmlData);
 
-            Checker chckr = new Checker(branch, xmlData);
+            Checker chckr = new Checker(branch, xmlData, baseAddress);
             // Connect the delegate to the progress to update the progress bar
             chckr.update += update;
             m_chckr = chckr;

@@ -52,9 +52,10 @@ namespace TorbeTra
         private string lowerBranchName;
         private float progress;
         private int totalFileCount;
+        private string baseAddress;
         public AutoUpdateWorker.UpdateProgressDelegate update { get; set; }
 
-        public Checker(string branchName, byte[] xmlData)
+        public Checker(string branchName, byte[] xmlData, string baseAddress)
         {
             // Validation done by this point
             this.xmlData = Encoding.UTF8.GetString(xmlData);
@@ -67,17 +68,18 @@ namespace TorbeTra
             {
                 Directory.CreateDirectory(branchName);
             }
-            logFile = new StreamWriter(branchName + "\\update.log");
+            logFile = new StreamWriter(Path.Combine(branchName, "update.log"));
             logSem = new Semaphore(1, 1);
             update = (float progress, String msg) => { };
             this.branchName = branchName;
             this.lowerBranchName = branchName.ToLower();
+            this.baseAddress = baseAddress;
         }
 
         private void downloadThread()
         {
             Downloader downloader = new Downloader();
-            downloader.setBaseAddress("http://services.selmetix.com/");
+            downloader.setBaseAddress(baseAddress);
             while (!done || filesToDownload.Count > 0)
             {
                 if (forceCancel)
@@ -193,7 +195,7 @@ namespace TorbeTra
                         path = project.Replace("app_" + lowerBranchName + "/" + lowerBranchName + "/",
                                                branchName + "/");
                         path = path.Replace("app_" + lowerBranchName + "/netspeed/", branchName + "/netspeed/");
-                        path = path.Replace("/", "\\");
+                        path = path.Replace('/', Path.DirectorySeparatorChar);
                         if (!IsInsideFolder(path, "."))
                         {
                             logSem.WaitOne();
@@ -205,7 +207,7 @@ namespace TorbeTra
                             threadSem.Release();
                             break;
                         }
-                        string PathWithoutFilename = path.Substring(0, path.LastIndexOf('\\'));
+                        string PathWithoutFilename = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
                         if (Directory.Exists(PathWithoutFilename))
                         {
                             if (File.Exists(path))
