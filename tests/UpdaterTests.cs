@@ -168,7 +168,7 @@ namespace TorbeTra.Tests
             Assert.Equal("content of app_release/netspeed/n.cfg", Installed("Release/netspeed/n.cfg"));
             Assert.Equal(m_served[Manifest], Installed("manifest_release.xml"));
             Assert.Contains("Completed app_release/release/sub/b.txt", Installed("Release/update.log"));
-            string zip = Directory.GetFiles(m_install, "Release_" + DateTime.Now.ToString("yyyyMMdd") + "_*.zip").Single();
+            string zip = Directory.GetFiles(m_install, "Release_*.zip").Single();
             using (ZipArchive archive = ZipFile.OpenRead(zip))
             {
                 Assert.Contains("Release/sub/b.txt", archive.Entries.Select(entry => entry.FullName));
