@@ -129,7 +129,7 @@ namespace TorbeTra
                     if (File.Exists(executableLocation))
                     {
                         Directory.SetCurrentDirectory(Path.GetDirectoryName(executableLocation));
-                        Process.Start(executableLocation, String.Join(" ", m_commandlineArgs));
+                        Process.Start(executableLocation, String.Join(" ", m_commandlineArgs.Select(arg => "\"" + arg.Replace("\"", "\\\"") + "\"")));
                         showMsgAndExitApp("");
                     }
                     else
@@ -159,7 +159,7 @@ namespace TorbeTra
             m_chckr = chckr;
             try
             {
-                if (chckr.run()) // If files were downloaded then zip the release folder
+                if (chckr.run() && !chckr.IsCanceled()) // If files were downloaded, and not canceled, then zip the release folder
                 {
                     StringBuilder zipFileName = new StringBuilder();
                     zipFileName.Append(zipNamePrefix);
@@ -211,7 +211,7 @@ namespace TorbeTra
             if (File.Exists(executableLocation))
             {
                 Directory.SetCurrentDirectory(Path.GetDirectoryName(executableLocation));
-                Process.Start(executableLocation, String.Join(" ", m_commandlineArgs));
+                Process.Start(executableLocation, String.Join(" ", m_commandlineArgs.Select(arg => "\"" + arg.Replace("\"", "\\\"") + "\"")));
                 showMsgAndExitApp("");
             }
             else

@@ -40,7 +40,7 @@ namespace TorbeTra
     class Checker
     {
         private string xmlData;
-        private Queue<Tuple<string, string>> filesToDownload;
+        private Queue<Tuple<string, string, string>> filesToDownload;
         private bool done;
         private bool error;
         private bool forceCancel;
@@ -62,7 +62,7 @@ namespace TorbeTra
             done = false;
             error = false;
             downloadThreads = new Thread[3];
-            filesToDownload = new Queue<Tuple<string, string>>();
+            filesToDownload = new Queue<Tuple<string, string, string>>();
             threadSem = new Semaphore(1, 1);
             if (!Directory.Exists(branchName))
             {
@@ -109,7 +109,7 @@ namespace TorbeTra
                             logSem.Release();
                             var task = downloader.DownloadFile(pathInDownloader, localpath);
                             task.Wait();
-                            if (task.Result)
+                            if (task.Result && HasDigest(localpath, file.Item3))
                             {
                                 Console.WriteLine("File=" + localpath);
                             }
@@ -160,6 +160,17 @@ namespace TorbeTra
             return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
+        static private bool HasDigest(string path, string digest)
+        {
+            using (var md5 = MD5.Create())
+            {
+                using (var stream = File.OpenRead(path))
+                {
+                    return ToHex(md5.ComputeHash(stream)) == digest;
+                }
+            }
+        }
+
         static private String ToHex(byte[] bytes)
         {
             StringBuilder result = new StringBuilder(bytes.Length * 2);
@@ -182,63 +193,73 @@ namespace TorbeTra
             string project = "";
             string digest = "";
             bool hasFiles = false;
-            using (XmlReader reader = XmlReader.Create(new StringReader(xmlData)))
+            try
             {
-                if (reader.ReadToFollowing("project_files"))
+                using (XmlReader reader = XmlReader.Create(new StringReader(xmlData)))
                 {
-                    while (reader.ReadToFollowing("file"))
+                    if (reader.ReadToFollowing("project_files"))
                     {
-                        project = reader.GetAttribute("path");
-                        Int64 size = System.Int64.Parse(reader.GetAttribute("size"));
-                        digest = reader.GetAttribute("md5");
+                        while (reader.ReadToFollowing("file"))
+                        {
+                            project = reader.GetAttribute("path");
+                            Int64 size = System.Int64.Parse(reader.GetAttribute("size"));
+                            digest = reader.GetAttribute("md5");
 
-                        path = project.Replace("app_" + lowerBranchName + "/" + lowerBranchName + "/",
-                                               branchName + "/");
-                        path = path.Replace("app_" + lowerBranchName + "/netspeed/", branchName + "/netspeed/");
-                        path = path.Replace('/', Path.DirectorySeparatorChar);
-                        if (!IsInsideFolder(path, "."))
-                        {
-                            logSem.WaitOne();
-                            Console.WriteLine("Invalid file path " + project);
-                            logFile.WriteLine("Invalid file path " + project);
-                            logSem.Release();
-                            threadSem.WaitOne();
-                            error = true;
-                            threadSem.Release();
-                            break;
-                        }
-                        string PathWithoutFilename = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
-                        if (Directory.Exists(PathWithoutFilename))
-                        {
-                            if (File.Exists(path))
+                            path = project.Replace("app_" + lowerBranchName + "/" + lowerBranchName + "/",
+                                                   branchName + "/");
+                            path = path.Replace("app_" + lowerBranchName + "/netspeed/", branchName + "/netspeed/");
+                            path = path.Replace('/', Path.DirectorySeparatorChar);
+                            if (!IsInsideFolder(path, "."))
                             {
-                                using (var md5 = MD5.Create())
+                                logSem.WaitOne();
+                                Console.WriteLine("Invalid file path " + project);
+                                logFile.WriteLine("Invalid file path " + project);
+                                logSem.Release();
+                                threadSem.WaitOne();
+                                error = true;
+                                threadSem.Release();
+                                break;
+                            }
+                            string PathWithoutFilename = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
+                            if (Directory.Exists(PathWithoutFilename))
+                            {
+                                if (File.Exists(path))
                                 {
-                                    using (var stream = File.OpenRead(path))
+                                    using (var md5 = MD5.Create())
                                     {
-                                        string hash = ToHex(md5.ComputeHash(stream));
-                                        if (digest == hash)
+                                        using (var stream = File.OpenRead(path))
                                         {
-                                            continue;
+                                            string hash = ToHex(md5.ComputeHash(stream));
+                                            if (digest == hash)
+                                            {
+                                                continue;
+                                            }
                                         }
                                     }
                                 }
                             }
+                            else
+                            {
+                                Directory.CreateDirectory(PathWithoutFilename);
+                            }
+                            threadSem.WaitOne();
+                            filesToDownload.Enqueue(new Tuple<string, string, string>(project, path, digest));
+                            totalFileCount++;
+                            hasFiles = true;
+                            threadSem.Release();
                         }
-                        else
-                        {
-                            Directory.CreateDirectory(PathWithoutFilename);
-                        }
-                        threadSem.WaitOne();
-                        filesToDownload.Enqueue(new Tuple<string, string>(project, path));
-                        if (filesToDownload.Count > totalFileCount)
-                        {
-                            totalFileCount = filesToDownload.Count;
-                        }
-                        hasFiles = true;
-                        threadSem.Release();
                     }
                 }
+            }
+            catch (Exception e) // a manifest that can't be read ends the update like a failed download
+            {
+                logSem.WaitOne();
+                Console.WriteLine(e.Message);
+                logFile.WriteLine(e.Message);
+                logSem.Release();
+                threadSem.WaitOne();
+                error = true;
+                threadSem.Release();
             }
             done = true;
             for (int i = 0; i < 3; i++)
@@ -306,12 +327,13 @@ namespace TorbeTra
 
             if (response.IsSuccessStatusCode)
             {
-                var responseStream = await response.Content.ReadAsStreamAsync();
-
-                var fileStream = File.Create(localfile);
-
-                await responseStream.CopyToAsync(fileStream);
-                fileStream.Close();
+                using (var responseStream = await response.Content.ReadAsStreamAsync())
+                {
+                    using (var fileStream = File.Create(localfile))
+                    {
+                        await responseStream.CopyToAsync(fileStream);
+                    }
+                }
                 return true;
             }
             return false;

@@ -40,7 +40,7 @@ namespace TorbeTra.Tests
             }
             Directory.CreateDirectory(m_install);
             Directory.SetCurrentDirectory(m_install);
-            File.WriteAllText(Player, "#!/bin/sh\necho \"$@\" > args.txt\n");
+            File.WriteAllText(Player, "#!/bin/sh\nprintf '%s\\n' \"$@\" > args.txt\n");
             Process.Start("chmod", "+x " + Player).WaitForExit();
         }
 
@@ -105,7 +105,7 @@ namespace TorbeTra.Tests
         {
             string message = null;
             AutoUpdateWorker worker = new AutoUpdateWorker();
-            worker.SetCommandLineArgs(new[] { "script.txt" });
+            worker.SetCommandLineArgs(new[] { "my script.txt" });
             m_form = new Form1(worker);
             AutoUpdateWorker.ShowMessageAndExitApplication exit = worker.showMsgAndExitApp;
             worker.showMsgAndExitApp = msg => { message = msg; exit(""); };
@@ -174,7 +174,7 @@ namespace TorbeTra.Tests
                 Assert.Contains("Release/sub/b.txt", archive.Entries.Select(entry => entry.FullName));
             }
             Assert.True(WaitFor(() => File.Exists(PlayerArgs)));
-            Assert.Equal("script.txt", File.ReadAllText(PlayerArgs).Trim());
+            Assert.Equal("my script.txt", File.ReadAllText(PlayerArgs).Trim());
         }
 
         [Fact]
@@ -213,6 +213,28 @@ namespace TorbeTra.Tests
         }
 
         [Fact]
+        public void FileNotMatchingManifestDigestFailsUpdate()
+        {
+            Serve("app_release/release/a.txt");
+            m_served["app_release/release/a.txt"] = "changed after the manifest was made";
+
+            Assert.Equal("There is no version to roll-back to, please contact SelmeTix.", RunUpdater());
+            Assert.Contains("Unable to download file app_release/release/a.txt", Installed("Release/update.log"));
+            Assert.False(File.Exists(PlayerArgs));
+        }
+
+        [Fact]
+        public void UnreadableManifestFailsUpdateAndClosesLog()
+        {
+            Serve();
+            m_served[Manifest] = "<project_files><file path=\"app_release/release/a.txt\" md5=\"\" /></project_files>";
+
+            Assert.Equal("There is no version to roll-back to, please contact SelmeTix.", RunUpdater());
+            // the entry without a size is logged, and the log closed, as the update has ended
+            Assert.NotEqual("", Installed("Release/update.log"));
+        }
+
+        [Fact]
         public void FailedUpdateRollsBackToLatestBackup()
         {
             Serve("app_release/release/new.txt");
@@ -242,7 +264,7 @@ namespace TorbeTra.Tests
         {
             Assert.Equal("", RunUpdater());
             Assert.True(WaitFor(() => File.Exists(PlayerArgs)));
-            Assert.Equal("script.txt", File.ReadAllText(PlayerArgs).Trim());
+            Assert.Equal("my script.txt", File.ReadAllText(PlayerArgs).Trim());
         }
 
         [Fact]
@@ -268,9 +290,10 @@ namespace TorbeTra.Tests
             };
 
             Assert.Null(RunUpdater());
-            // The threads end after the files they had already taken, those are backed up, and the update returns
-            Assert.True(WaitFor(() => Directory.GetFiles(m_install, "*.zip").Any()));
+            // The threads end after the files they had already taken and the log is closed; the partial update is not backed up
+            Assert.True(WaitFor(() => new FileInfo(Path.Combine(m_install, "Release/update.log")).Length > 0));
             Thread.Sleep(1000);
+            Assert.Empty(Directory.GetFiles(m_install, "*.zip"));
             Assert.True(m_requests.Count(path => path != Manifest) < files.Length);
             Assert.False(File.Exists(PlayerArgs));
         }
