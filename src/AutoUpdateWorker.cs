@@ -21,7 +21,7 @@ namespace TorbeTra
         public ShowMessageAndExitApplication showMsgAndExitApp { get; set; }
 
         private string[] m_commandlineArgs;
-        private Checker m_chckr;
+        private Checker m_checker;
         private bool m_isFinished;
         private Form1 m_form;
 
@@ -32,9 +32,9 @@ namespace TorbeTra
 
         public void StopAllThreads()
         {
-            if (m_chckr != null)
+            if (m_checker != null)
             {
-                m_chckr.StopAllThreads();
+                m_checker.StopAllThreads();
             }
         }
 
@@ -153,13 +153,13 @@ namespace TorbeTra
 
             File.WriteAllBytes(savedManifestName, xmlData);
 
-            Checker chckr = new Checker(branch, xmlData, baseAddress);
+            Checker checker = new Checker(branch, xmlData, baseAddress);
             // Connect the delegate to the progress to update the progress bar
-            chckr.update += update;
-            m_chckr = chckr;
+            checker.update += update;
+            m_checker = checker;
             try
             {
-                if (chckr.run() && !chckr.IsCanceled()) // If files were downloaded, and not canceled, then zip the release folder
+                if (checker.run() && !checker.IsCanceled()) // If files were downloaded, and not canceled, then zip the release folder
                 {
                     StringBuilder zipFileName = new StringBuilder();
                     zipFileName.Append(zipNamePrefix);
@@ -197,7 +197,7 @@ namespace TorbeTra
                 return;
             }
             // if the update was canceled, we end here
-            if (chckr.IsCanceled())
+            if (checker.IsCanceled())
             {
                 return;
             }

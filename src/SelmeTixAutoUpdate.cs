@@ -29,9 +29,9 @@ namespace TorbeTra
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            AutoUpdateWorker buService = new AutoUpdateWorker();
-            buService.SetCommandLineArgs(args);
-            Application.Run(new Form1(buService));
+            AutoUpdateWorker worker = new AutoUpdateWorker();
+            worker.SetCommandLineArgs(args);
+            Application.Run(new Form1(worker));
         }
 
 
