@@ -75,7 +75,7 @@ namespace TorbeTra
             }
             else
             {
-                m_form.Text = m_form.Text = "SelmeTix Updater - " + branch + " branch";
+                m_form.Text = "SelmeTix Updater - " + branch + " branch";
             }
             string manifestLocation = appSettings.Get("ManifestLocation");
             if (manifestLocation == null)
@@ -172,7 +172,7 @@ namespace TorbeTra
             catch (Exception e) // roll-back to previous version
             {
                 Console.WriteLine("Got exception: " + e.Message);
-                // by know the app has already shown an error message
+                // by now the error has been logged
                 m_isFinished = true;
                 var zipList = (from f in new DirectoryInfo(".").GetFiles()
                                where f.Name.EndsWith(".zip") && f.Name.StartsWith(zipNamePrefix)
