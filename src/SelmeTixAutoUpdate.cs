@@ -46,7 +46,7 @@ namespace TorbeTra
         private bool forceCancel;
         private Thread[] downloadThreads;
         private Semaphore threadSem;
-        private System.IO.StreamWriter logFile;
+        private StreamWriter logFile;
         private Semaphore logSem;
         public string branchName;
         private string lowerBranchName;
@@ -94,7 +94,7 @@ namespace TorbeTra
                         threadSem.Release();
                         break;
                     }
-                    if (filesToDownload.Count() > 0)
+                    if (filesToDownload.Count > 0)
                     {
                         var file = filesToDownload.Dequeue();
                         var pathInDownloader = file.Item1;
@@ -124,7 +124,7 @@ namespace TorbeTra
                             logSem.WaitOne();
                             Console.WriteLine("Completed " + pathInDownloader);
                             logFile.WriteLine("Completed " + pathInDownloader);
-                            progress = 1f - (((float)filesToDownload.Count) / ((float)totalFileCount));
+                            progress = 1f - (float)filesToDownload.Count / totalFileCount;
                             logSem.Release();
 
                         }
@@ -184,7 +184,7 @@ namespace TorbeTra
 
         public bool run()
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < downloadThreads.Length; i++)
             {
                 downloadThreads[i] = new Thread(new ThreadStart(downloadThread));
                 downloadThreads[i].Start();
@@ -202,7 +202,7 @@ namespace TorbeTra
                         while (reader.ReadToFollowing("file"))
                         {
                             project = reader.GetAttribute("path");
-                            Int64 size = System.Int64.Parse(reader.GetAttribute("size"));
+                            Int64 size = Int64.Parse(reader.GetAttribute("size"));
                             digest = reader.GetAttribute("md5");
 
                             path = project.Replace("app_" + lowerBranchName + "/" + lowerBranchName + "/",
@@ -262,7 +262,7 @@ namespace TorbeTra
                 threadSem.Release();
             }
             done = true;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < downloadThreads.Length; i++)
             {
                 downloadThreads[i].Join();
             }
